@@ -33,17 +33,18 @@ intptr_t SendMessageTimeout(intptr_t hWnd, unsigned int msg, intptr_t wParam, in
 {
 	struct window_message m = { msg, wParam, lParam };
 	struct sockaddr_un to = { AF_UNIX };
+	const char *dir = user32_windows();
 	struct dirent *e;
 	int sent = 0, s;
 	DIR *d;
-	if (hWnd != 0xffff || !(d = opendir(user32_windows())))
+	if (hWnd != 0xffff || !(d = opendir(dir)))
 		return 0;
 	s = socket(AF_UNIX, SOCK_DGRAM, 0);
 	while ((e = readdir(d)))
 	{
 		if (e->d_name[0] == '.')
 			continue;
-		snprintf(to.sun_path, sizeof to.sun_path, "%s/%s", user32_windows(), e->d_name);
+		snprintf(to.sun_path, sizeof to.sun_path, "%s/%s", dir, e->d_name);
 		if (sendto(s, &m, sizeof m, MSG_DONTWAIT, (struct sockaddr *)&to, sizeof to) == sizeof m)
 			sent++;
 	}

@@ -39,7 +39,7 @@ long DocumentProperties(void *hWnd, cups_dest_t *dest, const char *name, DEVMODE
 	static const short dmres[] = { -1, -3, -4 }; /* IPP print-quality draft, normal, high */
 	cups_dinfo_t *info;
 	ipp_attribute_t *attr;
-	int upper;
+	int upper, quality;
 	if (!(fMode & DM_OUT_BUFFER))
 		return sizeof(DEVMODEA);
 	if (!out || !(info = cupsCopyDestInfo(CUPS_HTTP_DEFAULT, dest)))
@@ -67,9 +67,10 @@ long DocumentProperties(void *hWnd, cups_dest_t *dest, const char *name, DEVMODE
 	if (cupsFindDestSupported(CUPS_HTTP_DEFAULT, dest, info, "print-quality"))
 	{
 		attr = cupsFindDestDefault(CUPS_HTTP_DEFAULT, dest, info, "print-quality");
+		quality = attr ? ippGetInteger(attr, 0) : 0;
 		out->dmFields |= DM_PRINTQUALITY;
-		if (attr && ippGetInteger(attr, 0) >= IPP_QUALITY_DRAFT && ippGetInteger(attr, 0) <= IPP_QUALITY_HIGH)
-			out->dmPrintQuality = dmres[ippGetInteger(attr, 0) - IPP_QUALITY_DRAFT];
+		if (quality >= IPP_QUALITY_DRAFT && quality <= IPP_QUALITY_HIGH)
+			out->dmPrintQuality = dmres[quality - IPP_QUALITY_DRAFT];
 	}
 	cupsFreeDestInfo(info);
 	return 1; /* IDOK */
