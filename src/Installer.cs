@@ -82,9 +82,8 @@ namespace APSDotNet
 
 		private void Installer_BeforeUninstall(object sender, System.Configuration.Install.InstallEventArgs e)
 		{       
-			IntPtr unused = IntPtr.Zero;
 			//Ask the client to close
-			SendMessageTimeout( new IntPtr( 0xffff  ), RegisterWindowMessage("450ADECE-63A1-4266-89F2-798B510A0294"), new IntPtr(1), IntPtr.Zero, 3, 200, unused);
+			SendMessageTimeout( new IntPtr( 0xffff  ), RegisterWindowMessage("450ADECE-63A1-4266-89F2-798B510A0294"), new IntPtr(1), IntPtr.Zero, 3, 200, IntPtr.Zero);
 		}
 
 		private void Installer_AfterUninstall(object sender, System.Configuration.Install.InstallEventArgs e)
