@@ -254,7 +254,7 @@ namespace APSDotNet
 				string ftypename;
 				string ftypedesc;
 
-				ftypename=((string)(Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(extension,false).GetValue("")));
+				ftypename=(string)Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(extension,false).GetValue("");
 				ftypedesc=(string)Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(ftypename,false).GetValue("");
 				if (ftypedesc==null)
 				{
