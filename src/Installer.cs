@@ -444,7 +444,7 @@ namespace APSDotNet
 				{
 					if (devMode.dmPrintQuality<0)
 					{
-						//Supports print qyality
+						//Supports print quality
 						pob.quality=true;
 					}
 					else
